@@ -301,21 +301,24 @@ internal sealed class DatabaseInitializationService
             }
         }
 
-        await reportProgress(LocalizationService.Tr("Progress.CreatingDatabase"), 30);
-        // Postgres cannot drop a database from a session connected to it, so this runs on the
-        // admin connection to the "postgres" database.
-        var createSql = recreate
-            ? $"drop database if exists \"{connection.Database}\"; create database \"{connection.Database}\";"
-            : $"create database \"{connection.Database}\";";
+        if (!exists || recreate)
+        {
+            await reportProgress(LocalizationService.Tr("Progress.CreatingDatabase"), 30);
+            // Postgres cannot drop a database from a session connected to it, so this runs on the
+            // admin connection to the "postgres" database.
+            var createSql = recreate
+                ? $"drop database if exists \"{connection.Database}\"; create database \"{connection.Database}\";"
+                : $"create database \"{connection.Database}\";";
 
-        try
-        {
-            await using var cmd = new NpgsqlCommand(createSql, adminConnection);
-            await cmd.ExecuteNonQueryAsync();
-        }
-        catch (Exception ex)
-        {
-            return CreateDatabaseResult.Failure(LocalizationService.Tr("Errors.ConnectedPostgreSqlFailedCreateDatabase", ex.Message));
+            try
+            {
+                await using var cmd = new NpgsqlCommand(createSql, adminConnection);
+                await cmd.ExecuteNonQueryAsync();
+            }
+            catch (Exception ex)
+            {
+                return CreateDatabaseResult.Failure(LocalizationService.Tr("Errors.ConnectedPostgreSqlFailedCreateDatabase", ex.Message));
+            }
         }
 
         await reportProgress(LocalizationService.Tr("Progress.ApplyingSchema"), 35);

@@ -1,5 +1,4 @@
 using System.Data.Common;
-using PelreZo.Shared.Helpers;
 using Microsoft.Data.SqlClient;
 using Microsoft.Data.Sqlite;
 using MySqlConnector;

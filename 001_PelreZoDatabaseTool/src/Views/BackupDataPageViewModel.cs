@@ -5,7 +5,6 @@ using System.Data.Common;
 using System.IO;
 using PelreZo.DatabaseTool.Models;
 using PelreZo.DatabaseTool.Services;
-using PelreZo.GuiComponents.Services;
 
 /// <summary>
 /// Defaults here target a MySQL source on its standard port 3306 and a dated SQLite file under

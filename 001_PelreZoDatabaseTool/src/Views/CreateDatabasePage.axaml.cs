@@ -86,5 +86,5 @@ public partial class CreateDatabasePage : UserControl
     /// <param name="message">The message to show</param>
     /// <returns>True when the user chooses to recreate the existing database</returns>
     private Task<bool> AskForRecreateModalAsync(MainWindow mainWindow, string message)
-        => mainWindow.ShowConfirmModalAsync("Titles.DatabaseExists", message, "Recreate", "Cancel");
+        => mainWindow.ShowConfirmModalAsync("Titles.DatabaseExists", message, "Actions.Recreate", "Actions.Cancel");
 }

@@ -11,14 +11,8 @@ namespace PelreZo.GuiComponents.Shell;
 /// <summary>
 /// Represents a content element which has a toolbar, main content and footer
 /// </summary>
-public class ShellContent : UserControl
+public partial class ShellContent : UserControl
 {
-    /// <summary>
-    /// The root control of this element
-    /// </summary>
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.13.0")]
-    internal global::Avalonia.Controls.UserControl? Root;
-
     /// <summary>
     /// Defines the <see cref="Toolbar"/> property.
     /// </summary>
@@ -80,19 +74,5 @@ public class ShellContent : UserControl
     public ShellContent()
     {
         InitializeComponent();
-    }
-
-    /// <summary>
-    /// Initialize the component
-    /// </summary>
-    [GeneratedCodeAttribute( "Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.13.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml=true)
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
-
-        var nameScope = this.FindNameScope();
-        this.Root = nameScope?.Find<global::Avalonia.Controls.UserControl>("Root");
     }
 }
