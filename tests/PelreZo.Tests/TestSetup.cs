@@ -39,6 +39,6 @@ public static class TestSetup
         Port = port,
         Database = database,
         Username = Environment.GetEnvironmentVariable("PELREZO_DB_USER") ?? "pelrezo",
-        Password = Environment.GetEnvironmentVariable("PELREZO_DB_PASSWORD") ?? string.Empty
+        Password = Environment.GetEnvironmentVariable("PELREZO_DB_PASSWORD") ?? "pelrezo-test"
     };
 }

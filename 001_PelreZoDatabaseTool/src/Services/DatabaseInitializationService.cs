@@ -147,7 +147,9 @@ internal sealed class DatabaseInitializationService
                 if (!shouldRecreate)
                     return CreateDatabaseResult.Failure(LocalizationService.Tr("Errors.CreateDatabaseCancelled"));
 
-                // The file is deleted only after the check connection is disposed.
+                // The file is deleted only after the check connection is disposed and the pool has
+                // let go of the file, so the new database is not written into the deleted one.
+                SqliteConnection.ClearAllPools();
                 File.Delete(dbPath);
                 await reportProgress(LocalizationService.Tr("Progress.ExistingSqliteDatabaseRemoved"), 20);
             }
@@ -305,7 +307,9 @@ internal sealed class DatabaseInitializationService
         {
             await reportProgress(LocalizationService.Tr("Progress.CreatingDatabase"), 30);
             // Postgres cannot drop a database from a session connected to it, so this runs on the
-            // admin connection to the "postgres" database.
+            // admin connection to the "postgres" database, after the pooled sessions are closed.
+            if (recreate)
+                NpgsqlConnection.ClearAllPools();
             var createSql = recreate
                 ? $"drop database if exists \"{connection.Database}\"; create database \"{connection.Database}\";"
                 : $"create database \"{connection.Database}\";";
