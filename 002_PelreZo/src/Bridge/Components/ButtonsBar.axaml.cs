@@ -64,6 +64,12 @@ public partial class ButtonsBar : UserControl
                 ShowLabels = window.Width >= 1024;
             }
         };
+        // A detached bar lets go of its window; attaching it again subscribes anew.
+        this.DetachedFromVisualTree += (_, e) =>
+        {
+            if (e.Root is Window window)
+                window.SizeChanged -= Window_SizeChanged;
+        };
     }
 
     private void Window_SizeChanged(object sender, SizeChangedEventArgs e)
