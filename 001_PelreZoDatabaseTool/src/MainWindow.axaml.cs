@@ -197,7 +197,7 @@ public partial class MainWindow : Window
         ModalMessageText.Text = LocalizationService.Tr(message);
         ModalCard.BorderBrush = success
             ? new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse("#8A6E80"))
-            : new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse("#8A6E80"));
+            : new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse("#C07A7A"));
         // The progress section stays visible so the log can still be read after completion;
         // ShowMessageModal hides it instead.
         ModalProgressSection.IsVisible = true;

@@ -27,8 +27,7 @@ public class BackupRestoreTests
         var backup = TestSetup.Sqlite(TestSetup.TempFile("pz-restore.sqlite"));
         await Seed.CreateFilledAsync(backup);
         var destination = TestSetup.MySql("pz_restore_dst");
-        await Db.DropAsync(destination);
-        await new DatabaseInitializationService().CreateDatabaseAsync(destination, (_, _) => Task.CompletedTask, _ => Task.FromResult(true));
+        await Seed.CreateEmptyAsync(destination);
         await using (var connection = await Db.OpenAsync(destination))
             await Db.ExecAsync(connection, "ALTER TABLE `DbObject` MODIFY COLUMN `Data` VARCHAR(2000) NOT NULL");
         var progress = new List<string>();
@@ -61,7 +60,7 @@ public class BackupRestoreTests
         Assert.Equal($"Backup file not found: {missing}", notFound.Message);
 
         var empty = TestSetup.Sqlite(TestSetup.TempFile("pz-empty-backup.sqlite"));
-        await new DatabaseInitializationService().CreateDatabaseAsync(empty, (_, _) => Task.CompletedTask, _ => Task.FromResult(true));
+        await Seed.CreateEmptyAsync(empty);
         var noData = await restore.RestoreAsync(empty.SqlitePath, destination, (_, _) => Task.CompletedTask, _ => Task.FromResult(true));
         Assert.Equal("The backup file contains no data.", noData.Message);
         Assert.False(File.Exists(destination.SqlitePath));

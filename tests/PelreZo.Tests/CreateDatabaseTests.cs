@@ -25,10 +25,17 @@ public class CreateDatabaseTests
     {
         var target = Target(engine, "pz_create_" + engine.ToLowerInvariant());
         await Db.DropAsync(target);
+        // The database exists without tables: it is used as it is, with no prompt. (A missing one
+        // is created in the copy tests.)
+        if (engine == "Sqlite")
+            File.WriteAllBytes(target.SqlitePath, []);
+        else
+            await using (var admin = await Db.OpenAsync(target, engine == "MySql" ? "mysql" : "postgres"))
+                await Db.ExecAsync(admin, $"CREATE DATABASE {Db.Quote(target, target.Database)}");
         var service = new DatabaseInitializationService();
         var prompts = new List<string>();
 
-        var created = await service.CreateDatabaseAsync(target, (_, _) => Task.CompletedTask, _ => throw new Exception("not asked on a new database"));
+        var created = await service.CreateDatabaseAsync(target, (_, _) => Task.CompletedTask, _ => throw new Exception("not asked on a database without tables"));
         Assert.True(created.IsSuccess, created.Message);
         Assert.Equal(SchemaTables, await Db.TablesAsync(target));
 

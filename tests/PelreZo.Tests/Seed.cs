@@ -18,14 +18,21 @@ internal static class Seed
     };
 
     /// <summary>
-    /// Drops and creates the database through the service, then inserts rows; marker tells the
-    /// data sets apart.
+    /// Drops and creates the database through the service.
     /// </summary>
-    public static async Task CreateFilledAsync(ConnectionInfo info, string marker = "src")
+    public static async Task CreateEmptyAsync(ConnectionInfo info)
     {
         await Db.DropAsync(info);
         var created = await new DatabaseInitializationService().CreateDatabaseAsync(info, (_, _) => Task.CompletedTask, _ => Task.FromResult(true));
         Assert.True(created.IsSuccess, created.Message);
+    }
+
+    /// <summary>
+    /// Creates the database empty, then inserts rows; marker tells the data sets apart.
+    /// </summary>
+    public static async Task CreateFilledAsync(ConnectionInfo info, string marker = "src")
+    {
+        await CreateEmptyAsync(info);
 
         var date = new DateTime(2024, 2, 29, 13, 45, 10);
         await InsertAsync(info, "DbObject", marker + "-o1", "Größe ünïcode", "Settings", date, date.AddDays(1), "{\"a\": \"tab\\there; 'quote'\"}");

@@ -124,9 +124,9 @@ internal sealed class DatabaseMigrationService
         {
             var table = requiredSchema[i].TableName;
             var tableRows = await CountRowsAsync(source, table);
-            // Empty source tables are skipped before the delete, so with replacement confirmed
-            // their destination rows are kept rather than cleared.
-            if (tableRows == 0)
+            // Empty source tables are skipped, unless replacement was confirmed: then their
+            // destination rows are still cleared below, so the destination mirrors the source.
+            if (tableRows == 0 && !deleteDestinationDataBeforeCopy)
                 continue;
 
             await reportProgress(LocalizationService.Tr("Progress.CopyingTableRows", table, tableRows), ToPercent(30, 95, processedRows, totalRows));
@@ -625,8 +625,11 @@ internal sealed class DatabaseMigrationService
             || pgType.Equals("date", StringComparison.OrdinalIgnoreCase)
             || pgType.Equals("time", StringComparison.OrdinalIgnoreCase))
         {
+            // Date and time columns take these as they are; timestamps are fitted to the column.
             if (value is DateTime or DateTimeOffset)
-                return value;
+                return pgType.StartsWith("timestamp", StringComparison.OrdinalIgnoreCase)
+                    ? ToPostgresTimestamp(pgType, value is DateTimeOffset offsetValue ? offsetValue.UtcDateTime : (DateTime)value)
+                    : value;
 
             var text = value as string ?? value.ToString();
             if (string.IsNullOrWhiteSpace(text))
@@ -651,13 +654,10 @@ internal sealed class DatabaseMigrationService
                                                                                               System.Globalization.DateTimeStyles.AllowInnerWhite |
                                                                                               System.Globalization.DateTimeStyles.RoundtripKind, out var parsed))
             {
-                // timestamp must be Unspecified and timestamptz must be Utc. The kind is only
-                // relabelled here, and the clock value is not shifted.
-                if (pgType.Equals("timestamp", StringComparison.OrdinalIgnoreCase))
-                    return DateTime.SpecifyKind(parsed, DateTimeKind.Unspecified);
-
-                if (pgType.Equals("timestamptz", StringComparison.OrdinalIgnoreCase))
-                    return DateTime.SpecifyKind(parsed, DateTimeKind.Utc);
+                // A text with an offset parses to local time, one with Z to UTC, one without a
+                // zone to Unspecified.
+                if (pgType.StartsWith("timestamp", StringComparison.OrdinalIgnoreCase))
+                    return ToPostgresTimestamp(pgType, parsed);
 
                 return parsed;
             }
@@ -683,6 +683,17 @@ internal sealed class DatabaseMigrationService
         }
 
         return value;
+    }
+
+    /// <summary>
+    /// timestamptz takes a Utc value and timestamp an Unspecified one. A value without a zone is
+    /// taken as UTC, and a local one is converted to UTC, so the stored time does not depend on
+    /// the machine's or the server's time zone.
+    /// </summary>
+    private static DateTime ToPostgresTimestamp(string pgType, DateTime value)
+    {
+        var utc = value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : DateTime.SpecifyKind(value, DateTimeKind.Utc);
+        return pgType.Equals("timestamptz", StringComparison.OrdinalIgnoreCase) ? utc : DateTime.SpecifyKind(utc, DateTimeKind.Unspecified);
     }
 
     private static async Task<long> ExecuteScalarLongAsync(DbConnection connection, string sql)

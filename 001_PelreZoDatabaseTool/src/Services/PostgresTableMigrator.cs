@@ -287,12 +287,13 @@ internal sealed class PostgresTableMigrator : ITableDataMigrator
 
     /// <summary>
     /// Converts a typed .NET value to a PostgreSQL COPY text field.
-    /// NULL is emitted as <c>\N</c>, byte arrays are emitted as hex bytea literals, and all other values rely on
-    /// culture-invariant <see cref="IFormattable"/> string conversion when available.
+    /// NULL is emitted as <c>\N</c>, byte arrays are emitted as hex bytea literals, other arrays as array literals,
+    /// and all other values rely on culture-invariant <see cref="IFormattable"/> string conversion when available.
     /// </summary>
     /// <param name="value">.NET value read from the source driver</param>
+    /// <param name="escape">False returns the text before COPY escaping, for an array element</param>
     /// <returns>Escaped COPY text field</returns>
-    private static string FormatCopyTextField(object? value)
+    private static string FormatCopyTextField(object? value, bool escape = true)
     {
         // A CLR null and DBNull both map to COPY's NULL marker.
         if (value == null || value == DBNull.Value)
@@ -333,12 +334,36 @@ internal sealed class PostgresTableMigrator : ITableDataMigrator
             case IFormattable formattable:
                 raw = formattable.ToString(null, CultureInfo.InvariantCulture) ?? string.Empty;
                 break;
+            case Array array:
+                raw = FormatArrayLiteral(array);
+                break;
             default:
                 raw = value.ToString() ?? string.Empty;
                 break;
         }
 
-        return EscapeCopyTextField(raw);
+        return escape ? EscapeCopyTextField(raw) : raw;
+    }
+
+    /// <summary>
+    /// Builds a PostgreSQL array literal such as <c>{{"1","2"},{"3","4"}}</c>. Each element is
+    /// formatted like a field of its own, then quoted with its backslashes and quotes escaped; a
+    /// null element is written as NULL.
+    /// </summary>
+    /// <param name="array">Array value read from the source driver</param>
+    /// <returns>Unescaped array literal</returns>
+    private static string FormatArrayLiteral(Array array)
+    {
+        var items = array.Cast<object?>()
+            .Select(item => item == null || item == DBNull.Value
+                ? "NULL"
+                : "\"" + FormatCopyTextField(item, escape: false).Replace(@"\", @"\\").Replace("\"", "\\\"") + "\"")
+            .ToList();
+        // The elements come in row-major order, so they are grouped from the last dimension outwards.
+        for (int dimension = array.Rank - 1; dimension >= 0; dimension--)
+            items = items.Chunk(Math.Max(1, array.GetLength(dimension))).Select(chunk => "{" + string.Join(",", chunk) + "}").ToList();
+
+        return items.Count == 1 ? items[0] : "{}";
     }
 
     /// <summary>
