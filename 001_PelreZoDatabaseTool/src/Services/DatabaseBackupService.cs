@@ -64,8 +64,8 @@ internal sealed class DatabaseBackupService
         await reportProgress(LocalizationService.Tr("Progress.CompactingBackupWithVacuum"), 70);
         // Opens the fresh copy, never the source file, so VACUUM compacts only the backup and
         // leaves the source untouched.
-        string sourceConnectionString = $"Data Source={backupFilePath};";
-        await using var backupConnection = new SqliteConnection(sourceConnectionString);
+        string backupConnectionString = $"Data Source={backupFilePath};";
+        await using var backupConnection = new SqliteConnection(backupConnectionString);
         await backupConnection.OpenAsync();
         await using var vacuumCmd = backupConnection.CreateCommand();
         vacuumCmd.CommandText = "VACUUM;";

@@ -128,7 +128,7 @@ internal sealed class PostgresTableMigrator : ITableDataMigrator
         IReadOnlyDictionary<string, string> destinationColumnTypes)
     {
         // Delegates to the reader-based copy path on a pre-opened source reader.
-        return CopyReaderBinaryAsync(
+        return CopyReaderTextAsync(
             sourceReader,
             destinationConnection,
             quotedTable,
@@ -170,7 +170,7 @@ internal sealed class PostgresTableMigrator : ITableDataMigrator
 
         // Null column lists and type maps turn off per-value conversion, because the loop tests
         // both for null.
-        return await CopyReaderBinaryAsync(
+        return await CopyReaderTextAsync(
             sourceReader,
             destinationConnection,
             quotedTable,
@@ -201,7 +201,7 @@ internal sealed class PostgresTableMigrator : ITableDataMigrator
     {
         // columns.Count sets how many reader ordinals are streamed per row; a reader with fewer
         // fields would throw when read.
-        return CopyReaderBinaryAsync(
+        return CopyReaderTextAsync(
             sourceReader,
             destinationConnection,
             quotedTable,
@@ -227,7 +227,7 @@ internal sealed class PostgresTableMigrator : ITableDataMigrator
     /// <param name="rowProgress">Callback invoked with each progress batch</param>
     /// <param name="destinationColumnTypes">Destination column type metadata from PostgreSQL; null when not needed</param>
     /// <returns>Total rows copied</returns>
-    private static async Task<long> CopyReaderBinaryAsync(DbDataReader sourceReader, NpgsqlConnection destinationConnection,
+    private static async Task<long> CopyReaderTextAsync(DbDataReader sourceReader, NpgsqlConnection destinationConnection,
         string quotedTable, string quotedColumns, IReadOnlyList<string>? columns, int columnCount, int commitBatchSize,
         Func<int, Task> rowProgress, IReadOnlyDictionary<string, string>? destinationColumnTypes)
     {

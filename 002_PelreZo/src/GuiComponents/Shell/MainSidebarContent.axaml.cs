@@ -147,7 +147,7 @@ public partial class MainSidebarContent : UserControl
     /// <summary>
     /// Reloads both labels so the status text follows the new language.
     /// </summary>
-    private void OnLanguageChanged(string b)
+    private void OnLanguageChanged(string languageCode)
     {
         lblConnected = T("Main.Connected", "Connected");
         lblDisconnected = T("Main.Disconnected", "Disconnected");
