@@ -146,9 +146,8 @@ internal sealed class DatabaseBackupService
     /// </summary>
     private static string FormatBytes(long bytes)
     {
-        // The long cast keeps the 1 GB threshold in 64-bit arithmetic. For example, 1,572,864
-        // bytes prints as "1.5 MB".
-        if (bytes >= (long)1024 * 1024 * 1024)
+        // For example, 1,572,864 bytes prints as "1.5 MB".
+        if (bytes >= 1024 * 1024 * 1024)
             return $"{bytes / (1024.0 * 1024 * 1024):F1} GB";
         if (bytes >= 1024 * 1024)
             return $"{bytes / (1024.0 * 1024):F1} MB";

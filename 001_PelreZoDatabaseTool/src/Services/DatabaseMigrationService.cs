@@ -115,7 +115,7 @@ internal sealed class DatabaseMigrationService
         long processedRows = 0;
         long copiedRows = 0;
         long skippedRows = 0;
-        var skippedRowsLog = new System.Text.StringBuilder();
+        var skippedRowsLog = new StringBuilder();
         skippedRowsLog.AppendLine("Timestamp,Table,Reason,RowPreview");
         // Tables are copied in the order they appear in the schema script, and each destination
         // table is cleared just before its own copy rather than all at once. A failure partway
@@ -450,7 +450,7 @@ internal sealed class DatabaseMigrationService
         return await migrator.CopyAsync(context);
     }
 
-    private static string WriteSkippedRowsLog(System.Text.StringBuilder log)
+    private static string WriteSkippedRowsLog(StringBuilder log)
     {
         try
         {
@@ -516,7 +516,7 @@ internal sealed class DatabaseMigrationService
             case DatabaseType.Sqlite:
             {
                 await using var cmd = connection.CreateCommand();
-                cmd.CommandText = $"PRAGMA table_info({DatabaseMigrationService.QuoteIdentifier(dbType, table)});";
+                cmd.CommandText = $"PRAGMA table_info({QuoteIdentifier(dbType, table)});";
                 await using var reader = await cmd.ExecuteReaderAsync();
                 var result = new List<string>();
                 while (await reader.ReadAsync())

@@ -90,11 +90,9 @@ internal sealed class GenericInsertTableMigrator : ITableDataMigrator
             // Read all values for the row once, update positional parameters, then execute.
             for (int i = 0; i < context.Columns.Count; i++)
             {
-                object? value;
                 // Columns are read by position, so the SELECT * order is taken to match the order
                 // of context.Columns.
-                bool fieldIsNull = await reader.IsDBNullAsync(i);
-                value = fieldIsNull ? DBNull.Value : reader.GetValue(i);
+                object? value = await reader.IsDBNullAsync(i) ? DBNull.Value : reader.GetValue(i);
 
                 if (convertPostgresValues)
                     value = DatabaseMigrationService.ConvertPostgresValue(destinationColumnTypes!, context.Columns[i], value);

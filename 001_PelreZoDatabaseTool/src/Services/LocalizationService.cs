@@ -6,8 +6,6 @@ using Avalonia.Controls;
 using Avalonia.LogicalTree;
 using PelreZo.DatabaseTool.Helpers;
 
-using Translater = PelreZo.DatabaseTool.Helpers.Translater;
-
 /// <summary>
 /// Localization helper for the Avalonia version of DatabaseTool.
 /// Uses embedded i18n json files (en, de).

@@ -89,8 +89,7 @@ namespace PelreZo.DatabaseTool.Views
             if (DataContext is not CopyDataPageViewModel vm || vm.IsBusy)
                 return;
 
-            var topLevel = TopLevel.GetTopLevel(this);
-            if (topLevel is not MainWindow mainWindow)
+            if (TopLevel.GetTopLevel(this) is not MainWindow mainWindow)
                 return;
 
             vm.IsBusy = true;
